@@ -11,7 +11,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using Torvoza.Kingshop.Entity.Common;
-using Torvoza.Kingshop.Dal.KSCommon;
 
 namespace Torvoza.Kingshop.Api.CentralSafe
 {

@@ -8,8 +8,6 @@ using Torvoza.Core;
 using Torvoza.Common.Dal;
 using Torvoza.Kingshop.Commons;
 using Torvoza.Kingshop.Entity.Central;
-using Torvoza.Kingshop.Api.Interface.SafeCenter;
-using Torvoza.Kingshop.Dal.KSCommon;
 
 namespace Torvoza.Kingshop.Api.CentralSafe
 {
@@ -837,9 +835,9 @@ namespace Torvoza.Kingshop.Api.CentralSafe
                             break;
                         }
                         int total;
-                        // Pages after the first are requested with post_type 2 whatever type the
-                        // first page used, and their totals are ignored.
-                        list.AddRange(_apiClientEncrypt.XiaoDianSearchByReceiver(ksCustomer_ID, 2, post_receiver, create_time_start, create_time_end,
+                        // Pages after the first are requested with the first page's post_type,
+                        // and their totals are ignored.
+                        list.AddRange(_apiClientEncrypt.XiaoDianSearchByReceiver(ksCustomer_ID, post_type, post_receiver, create_time_start, create_time_end,
                             page_size, page_no, out total));
                         page_no++;
                     }
