@@ -1,3 +1,4 @@
+using System;
 using System.Configuration;
 using System.IO;
 using Microsoft.Data.Sqlite;
@@ -36,23 +37,22 @@ namespace Torvoza.Common.Dal
 
         public static int ExecuteNonQuery(string sql, params SqliteParameter[] parameters)
         {
-            using (SqliteConnection connection = Open())
-            using (SqliteCommand command = connection.CreateCommand())
-            {
-                command.CommandText = sql;
-                command.Parameters.AddRange(parameters);
-                return command.ExecuteNonQuery();
-            }
+            return Execute(sql, parameters, command => command.ExecuteNonQuery());
         }
 
         public static object ExecuteScalar(string sql, params SqliteParameter[] parameters)
+        {
+            return Execute(sql, parameters, command => command.ExecuteScalar());
+        }
+
+        private static T Execute<T>(string sql, SqliteParameter[] parameters, Func<SqliteCommand, T> run)
         {
             using (SqliteConnection connection = Open())
             using (SqliteCommand command = connection.CreateCommand())
             {
                 command.CommandText = sql;
                 command.Parameters.AddRange(parameters);
-                return command.ExecuteScalar();
+                return run(command);
             }
         }
     }
