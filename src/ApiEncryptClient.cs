@@ -519,7 +519,7 @@ namespace Torvoza.Kingshop.Api.CentralSafe
             {
                 foreach (var item in param)
                 {
-                    builder.AppendFormat("{0}={1}&", item.Key, item.Value);
+                    builder.AppendFormat("{0}={1}&", item.Key, Uri.EscapeDataString(item.Value));
                 }
                 builder.Length -= 1;
             }

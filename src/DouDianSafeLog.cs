@@ -76,7 +76,8 @@ namespace Torvoza.Kingshop.Api.CentralSafe
             bool isOk = true;
             try
             {
-                if (CallLogApi(requestJson, "antispam.userLogin"))
+                isOk = CallLogApi(requestJson, "antispam.userLogin");
+                if (isOk)
                 {
                     _DalSafe.UpdateSafeLogSendJson(logID, requestJson);
                 }
@@ -132,7 +133,8 @@ namespace Torvoza.Kingshop.Api.CentralSafe
             string requestJson = JsonConvert.SerializeObject(ob2, jsetting);
             try
             {
-                if (CallLogApi(requestJson, "antispam.orderQuery"))
+                isOk = CallLogApi(requestJson, "antispam.orderQuery");
+                if (isOk)
                 {
                     _DalSafe.UpdateSafeLogSendJson(logID, requestJson);
                 }

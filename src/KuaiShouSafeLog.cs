@@ -57,7 +57,7 @@ namespace Torvoza.Kingshop.Api.CentralSafe
 			// 2) with logID 0, so its reply is not written to the local entry.
 			if (operationType == 1 || operationType == 3)
 			{
-				UpdateOrderInfoLog(0, user_id, user_ip, "查看订单明文信息", operationTime, order_ids, ksServerUrl, macAddress,
+				success = UpdateOrderInfoLog(0, user_id, user_ip, "查看订单明文信息", operationTime, order_ids, ksServerUrl, macAddress,
 					fileMD5);
 			}
 			IDictionary<string, object> dic = new Dictionary<string, object>();
