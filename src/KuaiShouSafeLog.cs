@@ -32,11 +32,11 @@ namespace Torvoza.Kingshop.Api.CentralSafe
 			var success = true;
 			try
 			{
-				string responseData;
-				apiClient.UploadSafeLog(KSCustomer_ID, apiInfo.PlatformCode, "login", dic.ToJson(),out responseData);
-				if (!string.IsNullOrWhiteSpace(responseData))
+				string requestJson;
+				apiClient.UploadSafeLog(KSCustomer_ID, apiInfo.PlatformCode, "login", dic.ToJson(),out requestJson);
+				if (!string.IsNullOrWhiteSpace(requestJson))
 				{
-					_DalSafe.UpdateSafeLogSendJson(logID, responseData);
+					_DalSafe.UpdateSafeLogSendJson(logID, requestJson);
 				}
 			}
 			catch (Exception)
@@ -54,7 +54,7 @@ namespace Torvoza.Kingshop.Api.CentralSafe
 			bool success = true;
 			int operationType = ConvertOperationType(operationContent);
 			// Printing, previewing or querying first logs a separate "view plaintext" event (type
-			// 2) with logID 0, so its reply is not written to the local entry.
+			// 2) with logID 0, so the JSON it sends is not written to the local entry.
 			if (operationType == 1 || operationType == 3)
 			{
 				success = UpdateOrderInfoLog(0, user_id, user_ip, "查看订单明文信息", operationTime, order_ids, ksServerUrl, macAddress,
@@ -70,13 +70,13 @@ namespace Torvoza.Kingshop.Api.CentralSafe
 			dic["userIp"] = user_ip;
 			try
 			{
-				string responseData;
-				apiClient.UploadSafeLog(KSCustomer_ID, apiInfo.PlatformCode, "order", dic.ToJson(),out responseData);
-				// When logID is 0 the entry is a derived event with no local row, so the reply is
+				string requestJson;
+				apiClient.UploadSafeLog(KSCustomer_ID, apiInfo.PlatformCode, "order", dic.ToJson(),out requestJson);
+				// When logID is 0 the entry is a derived event with no local row, so the JSON sent is
 				// not stored.
-				if (logID != 0 && !string.IsNullOrWhiteSpace(responseData))
+				if (logID != 0 && !string.IsNullOrWhiteSpace(requestJson))
 				{
-					_DalSafe.UpdateSafeLogSendJson(logID, responseData);
+					_DalSafe.UpdateSafeLogSendJson(logID, requestJson);
 				}
 			}
 			catch (Exception)
