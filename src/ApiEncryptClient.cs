@@ -655,7 +655,7 @@ namespace Torvoza.Kingshop.Api.CentralSafe
             {
                 endTimestamp = Common.Common.ConvertTimeStamp(create_time_end.Value);
             }
-            var ob1 = new
+            var ob = new
             {
                 create_time_end = endTimestamp,
                 create_time_start = startTimestamp,
@@ -664,31 +664,27 @@ namespace Torvoza.Kingshop.Api.CentralSafe
                 post_type = post_type,
                 size = size
             };
-            string requestJson1 = JsonConvert.SerializeObject(ob1, jsetting);
+            string requestJson = JsonConvert.SerializeObject(ob, jsetting);
 
-            string sJosn = CallApi(ksCustomer_ID, "xiaodian", "order.searchByReceiver", requestJson1);
+            string sJson = CallApi(ksCustomer_ID, "xiaodian", "order.searchByReceiver", requestJson);
             JObject jObject;
 
             try
             {
-                jObject = JsonConvert.DeserializeObject(sJosn) as JObject;
+                jObject = JsonConvert.DeserializeObject(sJson) as JObject;
             }
             catch (Exception)
             {
-                throw new Exception("解析中台消息失败：" + sJosn);
+                throw new Exception("解析中台消息失败：" + sJson);
             }
 
             if (jObject["code"] != null)
             {
                 if (jObject["code"].ToString() != "0") throw new Exception("中台返回错误信息：" + jObject["message"].ToString());
             }
-            if (jObject["data"] != null && jObject["data"].Count() > 0 && jObject["data"][0]["outParam"] != null)
+            if (!(jObject["data"] != null && jObject["data"].Count() > 0 && jObject["data"][0]["outParam"] != null))
             {
-
-            }
-            else
-            {
-                throw new Exception("中台返回信息为空：" + sJosn);
+                throw new Exception("中台返回信息为空：" + sJson);
             }
 
             JObject result = JsonConvert.DeserializeObject(jObject["data"][0]["outParam"].ToString()) as JObject;
@@ -707,9 +703,7 @@ namespace Torvoza.Kingshop.Api.CentralSafe
                 }
             }
 
-            var sOrders = orders.Where(s => !string.IsNullOrEmpty(s)).Distinct().ToList() ?? new List<string>();
-
-            return sOrders;
+            return orders.Where(s => !string.IsNullOrEmpty(s)).Distinct().ToList();
 
         }
 

@@ -180,7 +180,6 @@ namespace Torvoza.Kingshop.Api.CentralSafe
             {
                 // Failures below return the original plaintext list, so a caller cannot
                 // distinguish failure from success by the type returned.
-                var input = JsonConvert.SerializeObject(orderInfos);
                 string json = _apiClientEncrypt.EncryptValue(ksCustomer_ID, platformID, orderInfos);
                 if (string.IsNullOrWhiteSpace(json))
                 {
@@ -214,7 +213,6 @@ namespace Torvoza.Kingshop.Api.CentralSafe
         {
             try
             {
-                var input = JsonConvert.SerializeObject(orderInfos);
                 string json = _apiClientEncrypt.SearchValue(ksCustomer_ID, platformID, orderInfos);
                 if (string.IsNullOrWhiteSpace(json))
                 {
@@ -778,33 +776,32 @@ namespace Torvoza.Kingshop.Api.CentralSafe
             string receiver_mobile)
         {
             List<string> order_ids = new List<string>();
-            DateTime? start_createds = start_created.ToDateTimeOrNull();
-            DateTime? end_createds = end_created.ToDateTimeOrNull();
+            DateTime? create_time_start = start_created.ToDateTimeOrNull();
+            DateTime? create_time_end = end_created.ToDateTimeOrNull();
             // The search window is clamped to the last 60 days. For example, a start 90 days ago,
             // or an unparsable or missing start, becomes now minus 60 days.
-            if (!start_createds.HasValue || start_createds < DateTime.Now.AddDays(-60))
+            if (!create_time_start.HasValue || create_time_start < DateTime.Now.AddDays(-60))
             {
-                start_createds = DateTime.Now.AddDays(-60);
+                create_time_start = DateTime.Now.AddDays(-60);
             }
             // A missing or unparsable end means now.
-            if (!end_createds.HasValue)
+            if (!create_time_end.HasValue)
             {
-                end_createds = DateTime.Now;
+                create_time_end = DateTime.Now;
             }
             // An inverted window returns an empty list without any remote call. This includes an
             // end older than 60 days, since the start has just been clamped.
-            if (end_createds < start_createds)
+            if (create_time_end < create_time_start)
             {
                 return order_ids;
             }
             // The name is searched with post_type 1 and the mobile with post_type 0. Both append
             // to the same list, and a blank value skips its search.
-            XiaoDianSearchByReceiver(ksCustomer_ID, 1, receiver_name, order_ids, start_createds, end_createds);
-            XiaoDianSearchByReceiver(ksCustomer_ID, 0, receiver_mobile, order_ids, start_createds, end_createds);
+            XiaoDianSearchByReceiver(ksCustomer_ID, 1, receiver_name, order_ids, create_time_start, create_time_end);
+            XiaoDianSearchByReceiver(ksCustomer_ID, 0, receiver_mobile, order_ids, create_time_start, create_time_end);
             // Merges both searches, dropping empty ids and duplicates, since one order can match
-            // on both name and mobile. The null fallback is never reached, because ToList never
-            // returns null.
-            return order_ids.Where(s => !string.IsNullOrEmpty(s)).Distinct().ToList() ?? new List<string>();
+            // on both name and mobile.
+            return order_ids.Where(s => !string.IsNullOrEmpty(s)).Distinct().ToList();
         }
 
         private void XiaoDianSearchByReceiver(string ksCustomer_ID, int post_type, string post_receiver, List<string> list, DateTime? create_time_start,
