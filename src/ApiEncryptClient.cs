@@ -404,13 +404,13 @@ namespace Torvoza.Kingshop.Api.CentralSafe
             string platformCode = string.Empty;
             switch (platformID)
             {
-                case 36:
+                case (int)EPlatform.XiaoDian:
                     platformCode = "xiaodian";
                     break;
-                case 39:
+                case (int)EPlatform.KuaiShou:
                     platformCode = "kuaishou";
                     break;
-                case 20:
+                case (int)EPlatform.YouZan:
                     platformCode = "youzan";
                     break;
                 default:

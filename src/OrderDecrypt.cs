@@ -8,6 +8,7 @@ using Torvoza.Core;
 using Torvoza.Common.Dal;
 using Torvoza.Kingshop.Commons;
 using Torvoza.Kingshop.Entity.Central;
+using Torvoza.Kingshop.Entity.Common;
 
 namespace Torvoza.Kingshop.Api.CentralSafe
 {
@@ -19,7 +20,7 @@ namespace Torvoza.Kingshop.Api.CentralSafe
         private readonly ApiEncryptClient _apiClientEncrypt = new ApiEncryptClient();
 
         //乱序平台
-        private static readonly List<int> lstDisorderPlatform = new List<int>() { 20,42 };
+        private static readonly List<int> lstDisorderPlatform = new List<int>() { (int)EPlatform.YouZan, 42 };
 
         #region Erp调用
 
